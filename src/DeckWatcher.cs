@@ -75,7 +75,7 @@ public sealed partial class DeckWatcher : IDisposable
             if (Ignore(e.Name)) return;
             // A partial file this machine added itself, renamed into place.
             if (e.OldName?.EndsWith(".sdmpart", StringComparison.OrdinalIgnoreCase) == true
-                && _addingHere.TryRemove(e.Name!, out _))
+                && _addingHere.TryRemove(e.Name!, out var _))
             { Raise("Added in room", e.Name!, quiet: true); return; }
             // Deliveries arrive under a .sdmpart name and are renamed into place.
             if (e.OldName?.EndsWith(".sdmpart", StringComparison.OrdinalIgnoreCase) == true)
@@ -105,7 +105,7 @@ public sealed partial class DeckWatcher : IDisposable
             }
             // The entry is removed once it is seen, so a later copy with the same name is logged
             // normally.
-            if (_addingHere.TryRemove(e.Name!, out _))
+            if (_addingHere.TryRemove(e.Name!, out var _))
             { Raise("Added in room", e.Name!, quiet: true); return; }
             Raise(VersionRegex().IsMatch(Path.GetFileNameWithoutExtension(e.Name!)) ? "Updated" : "Arrived", e.Name!);
         };

@@ -17,16 +17,17 @@ public static class MacDialog
         Warning,
         Danger,
         Success,
+        Error,
     }
 
     /// <summary>
-    /// Info and any other kind use AccentBrush. All four keys must exist in the application
+    /// Info and any other kind use AccentBrush; Error shares Danger's. All four keys must exist in the application
     /// resources.
     /// </summary>
     private static IBrush BrushFor(Kind k) => (IBrush)Application.Current!.FindResource(k switch
     {
         Kind.Warning => "WarningBrush",
-        Kind.Danger => "DangerBrush",
+        Kind.Danger or Kind.Error => "DangerBrush",
         Kind.Success => "SuccessBrush",
         _ => "AccentBrush",
     })!;

@@ -269,7 +269,7 @@ public static class MacSetup
         }
     }
 
-    private static string Str(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    internal static string Str(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     private static SetupResult Parse(string output)
     {

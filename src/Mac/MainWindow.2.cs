@@ -187,7 +187,7 @@ namespace SlideDeckRoomClient.Mac
         /// open — also called just before the Room Client quits, so closing it doesn't
         /// leave the previous event's picture on the Mac.
         /// </summary>
-        private async Task<string?> RestorePreviousDesktopAsync()
+        internal async Task<string?> RestorePreviousDesktopAsync()
         {
             var config = A.Config;
             var previous = config.PreviousWallpaper;

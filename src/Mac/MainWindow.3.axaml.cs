@@ -19,14 +19,16 @@ namespace SlideDeckRoomClient.Mac;
 /// <summary>One row of the setup checklist.</summary>
 public sealed class StatusRow
 {
-    public string Mark { get; set; } = "";
-    public IBrush MarkBrush { get; set; } = Brushes.Green;
+    /// <summary>
+    /// A row with Ok and Warn shows a tick in the warning brush; a row that is not Ok shows a cross
+    /// in the danger brush.
+    /// </summary>
+    public string Mark => Ok ? "\u2713" : "\u2715";
+    public IBrush MarkBrush => (IBrush)Application.Current!.FindResource(Ok ? (Warn ? "WarningBrush" : "SuccessBrush") : "DangerBrush")!;
     public string Name { get; set; } = "";
     public string Detail { get; set; } = "";
-    /// <summary>
-    /// Ok is set apart from Mark and MarkBrush. None of these values are derived from each other.
-    /// </summary>
-    public bool Ok { get; set; }
+    public bool Ok { get; set; } = true;
+    public bool Warn { get; set; }
     public StatusRow() { }
 }
 
@@ -47,12 +49,30 @@ public sealed class DeckFileRow
     public string? Target { get; set; }
     public bool IsMarked => Mark == "\u2713";
     public string? PathAbs { get; set; }
+    public RoomFile File { get; set; } = new();
+    public string FullPath { get; set; } = "";
+    public bool IsFolder { get; set; }
+    public string TimeText { get; set; } = "";
+    public IBrush OriginBrush { get; set; } = Brushes.Gray;
+    public bool IsFromPreview { get; set; }
+    public string Note { get; set; } = "";
+    public string Media { get; set; } = "";
+    public string Original { get; set; } = "";
+    /// <summary>
+    /// A line is hidden when its text is empty, so blank note, media or original lines take no
+    /// space.
+    /// </summary>
+    public bool HasOriginal => Original.Length > 0;
+    public bool HasMedia => Media.Length > 0;
+    public string MediaText => Media;
+    public bool HasNote => Note.Length > 0;
+    public string NoteText => Note;
 }
 
 public partial class MainWindow : Window
 {
     /// <summary>Row layout of the setup checklist: mark, step name and a muted, wrapping detail.</summary>
-    public static FuncDataTemplate<StatusRow> StatusRowTemplate { get; } = new FuncDataTemplate<StatusRow>((_, _) =>
+    public static FuncDataTemplate<StatusRow> StatusRowTemplate() => new FuncDataTemplate<StatusRow>((_, _) =>
     {
         // The mark column is 24 px and the name column is 150 px. The detail takes the remaining
         // width, so a long detail makes the row taller instead of wider.
@@ -87,4 +107,10 @@ public partial class MainWindow : Window
 
         return grid;
     });
+
+    /// <summary>Setup's steps are shown as status rows.</summary>
+    private static FuncDataTemplate<StatusRow> StepRowTemplate() => StatusRowTemplate();
+    private static FuncDataTemplate<DeckFileRow> DeckRowTemplate() => new((_, _) => ItemTemplates.BuildDeckItem());
+    private static FuncDataTemplate<DeckFileRow> UsedRowTemplate() => DeckRowTemplate();
+    private static FuncDataTemplate<RecentEvent> ActivityRowTemplate() => new((_, _) => ItemTemplates.BuildLogRow());
 }

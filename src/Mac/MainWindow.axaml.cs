@@ -124,6 +124,7 @@ public partial class MainWindow : Window
             Name = f.IsFolder ? f.Name + "/" : f.Name,   // a folder reads as one
             FullPath = Path.Combine(folder, f.Name),
             IsFolder = f.IsFolder,
+            IsFromPreview = fromPreview,
             Detail = kind + " · " + Protocol.FormatBytes(f.Size),
             TimeText = used && f.UsedAt != null
                 ? $"Used {f.UsedAt.Value:ddd HH:mm}"

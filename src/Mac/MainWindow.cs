@@ -94,7 +94,12 @@ public partial class MainWindow : Window
             A.SaveConfig();
 
             if (result.SetupReset) ShowSetup(false);
-            else RefreshReady();
+            else
+            {
+                // The wipe stopped the watcher; the emptied folder is watched again.
+                A.Watcher.Watch(c.DecksFolder);
+                RefreshReady();
+            }
 
             var lines = new List<string>
             {
