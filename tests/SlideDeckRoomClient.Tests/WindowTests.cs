@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Interactivity;
 using Sdm.Shared;
 using SlideDeckRoomClient.Mac;
@@ -132,5 +134,136 @@ public class WindowTests
         Assert.True(w.ReadyPanel.IsVisible);
         Assert.Equal("Wiped", A.Watcher.Recent[0].Kind);
         Assert.True(TestSetup.Until(() => w.NoDecksText.IsVisible));
+    }
+
+    static string Stub(string file) => Path.Combine(Environment.GetEnvironmentVariable("MACOS_STUB_STATE")!, file);
+
+    static Button ButtonSaying(Window w, string text)
+        => w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
+
+    static MainWindow SetUpThroughTheStandIn()
+    {
+        var w = NewWindow(setUp: false);
+        w.SetupRoomName.Text = "Main Hall";
+        w.SetupFolder.Text = Path.Combine(TestSetup.NewFolder("setup"), "Decks");
+        w.SetupShare.Text = "Decks" + Guid.NewGuid().ToString("N")[..6];
+        w.SetupPassword.Text = w.SetupPassword2.Text = "password1";
+        Click(w.SetupRun);
+        Dialog(w).Close();
+        Assert.True(TestSetup.Until(() => w.ReadyPanel.IsVisible));
+        return w;
+    }
+
+    [AvaloniaFact]
+    public void A_cancelled_password_prompt_leaves_the_config_as_it_was()
+    {
+        var w = NewWindow(setUp: false);
+        w.SetupRoomName.Text = "Main Hall";
+        w.SetupFolder.Text = Path.Combine(TestSetup.NewFolder("setup"), "Decks");
+        w.SetupPassword.Text = w.SetupPassword2.Text = "password1";
+        Environment.SetEnvironmentVariable("OSASCRIPT_CANCEL", "1");
+        try
+        {
+            Click(w.SetupRun);
+            Assert.True(TestSetup.Until(() => w.SetupError.IsVisible && !w.BusyOverlay.IsVisible));
+        }
+        finally { Environment.SetEnvironmentVariable("OSASCRIPT_CANCEL", null); }
+        Assert.Equal("The password prompt was cancelled, so nothing was changed.", w.SetupError.Text);
+        Assert.Equal(("", false), (A.Config.RoomName, A.Config.SetupComplete));
+        Assert.False(ClientConfig.Load().SetupComplete);
+        Assert.Equal("", w.SetupPassword.Text);
+    }
+
+    [AvaloniaFact]
+    public void Remove_setup_stops_sharing_deletes_the_account_it_made_and_goes_back_to_setup()
+    {
+        var w = SetUpThroughTheStandIn();
+        var share = A.Config.ShareName;
+        Assert.Contains(share + "|", File.ReadAllText(Stub("shares")));
+        A.Config.CreatedUser = true;
+
+        Click(ButtonSaying(w, "Remove setup"));
+        var confirm = Dialog(w);
+        Click(ButtonSaying(confirm, "Remove setup"));
+        Assert.True(TestSetup.Until(() => w.OwnedWindows.Count == 1 && w.OwnedWindows[0] != confirm));
+        Assert.Equal("Setup removed", w.OwnedWindows[0].Title);
+        w.OwnedWindows[0].Close();
+
+        Assert.True(TestSetup.Until(() => w.SetupPanel.IsVisible));
+        Assert.DoesNotContain(share + "|", File.ReadAllText(Stub("shares")));
+        Assert.DoesNotContain("deckshare", File.ReadAllText(Stub("accounts")));
+        Assert.Equal((false, false), (A.Config.SetupComplete, A.Config.CreatedUser));
+    }
+
+    [AvaloniaFact]
+    public void The_event_desktop_image_is_set_as_the_desktop_and_the_previous_one_restored()
+    {
+        var folder = TestSetup.NewFolder();
+        Directory.CreateDirectory(Path.Combine(folder, ".sdm"));
+        File.WriteAllText(Path.Combine(folder, ".sdm", "stage.png"), "png");
+        Conversion.WriteJson(Path.Combine(folder, ".sdm", "desktop.json"), new DesktopImageInfo { FileName = "stage.png", SetAt = DateTime.Now, EventName = "Spring Show" });
+        var own = Path.Combine(TestSetup.NewFolder("pictures"), "mine.jpg");
+        File.WriteAllText(own, "jpg");
+        Directory.CreateDirectory(Path.GetDirectoryName(Stub("wallpaper"))!);
+        File.WriteAllText(Stub("wallpaper"), own + "\n");
+        A.Config.PreviousWallpaper = A.Config.AppliedDesktopImage = null;
+
+        var w = NewWindow(setUp: true, folder);
+        Assert.True(w.SetDesktopButton.IsEnabled);
+        Click(w.SetDesktopButton);
+        Assert.True(TestSetup.Until(() => A.Config.AppliedDesktopImage != null && w.DesktopStatus.Text == "This is the desktop picture now."));
+        Assert.Equal(A.Config.AppliedDesktopImage, File.ReadAllText(Stub("wallpaper")).Trim());
+        Assert.Equal(own, A.Config.PreviousWallpaper);
+        Assert.False(w.SetDesktopButton.IsEnabled);
+
+        Click(w.RestoreDesktopButton);
+        Assert.True(TestSetup.Until(() => A.Config.AppliedDesktopImage == null));
+        Assert.Equal(own, File.ReadAllText(Stub("wallpaper")).Trim());
+        Assert.Null(A.Config.PreviousWallpaper);
+        Assert.False(w.RestoreDesktopButton.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task A_keynote_conversion_request_is_answered_with_the_powerpoint_file_and_a_result()
+    {
+        var w = NewWindow(setUp: true);
+        var folder = A.Config.DecksFolder;
+        Directory.CreateDirectory(Conversion.FolderIn(folder));
+        File.WriteAllText(Conversion.SourcePath(folder, "c1"), "keynote deck");
+        Conversion.WriteJson(Conversion.RequestPath(folder, "c1"), new ConversionRequest { Name = "Talk.key" });
+
+        // The converter looks every 3 seconds on the UI thread's timer, which runs while the test awaits.
+        for (var i = 0; i < 150 && !File.Exists(Conversion.ResultPath(folder, "c1")); i++) await Task.Delay(100);
+        var result = Conversion.ReadJson<ConversionResult>(Conversion.ResultPath(folder, "c1"))!;
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal("Keynote 14.0", result.AppVersion);
+        Assert.True(File.Exists(Conversion.OutputPath(folder, "c1")));
+        Assert.False(File.Exists(Conversion.WorkingPath(folder, "c1")));
+        Assert.Equal(("Converted", "Talk.key → PowerPoint"), (A.Watcher.Recent[0].Kind, A.Watcher.Recent[0].FileName));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Deck_pop_ups_are_macOS_notifications_that_the_tray_menu_mutes()
+    {
+        var w = NewWindow(setUp: true);
+        var folder = A.Config.DecksFolder;
+        A.Config.MuteNotifications = false;
+        A.Watcher.Watch(folder);
+        File.WriteAllText(Path.Combine(folder, "Keynote talk.pptx.sdmpart"), "x");
+        File.Move(Path.Combine(folder, "Keynote talk.pptx.sdmpart"), Path.Combine(folder, "Keynote talk.pptx"));
+        Assert.True(TestSetup.Until(() => File.Exists(Stub("notifications.log"))
+            && File.ReadAllText(Stub("notifications.log")).Contains("New deck arrived: Keynote talk.pptx")));
+
+        var mute = TrayIcon.GetIcons(A)![0].Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == "Mute pop-ups");
+        ((INativeMenuItemExporterEventsImplBridge)mute).RaiseClicked();
+        Assert.True(A.Config.MuteNotifications && mute.IsChecked);
+        Assert.True(ClientConfig.Load().MuteNotifications);
+        File.WriteAllText(Path.Combine(folder, "Second.pptx.sdmpart"), "x");
+        File.Move(Path.Combine(folder, "Second.pptx.sdmpart"), Path.Combine(folder, "Second.pptx"));
+        Assert.True(TestSetup.Until(() => A.Watcher.Recent.Any(e => e.FileName == "Second.pptx")));
+        Assert.DoesNotContain("Second.pptx", File.ReadAllText(Stub("notifications.log")));
+        ((INativeMenuItemExporterEventsImplBridge)mute).RaiseClicked();
+        Assert.False(A.Config.MuteNotifications);
     }
 }
