@@ -361,9 +361,14 @@ public partial class MainWindow : Window
         var unused = all.Where(f => !DeckInfo.IsHidden(f.Name)).OrderByDescending(f => f.ModifiedUtc).ToList();
         var used = all.Where(f => DeckInfo.IsHidden(f.Name)).OrderByDescending(f => f.UsedAt).ToList();
 
-        var rows = Fill(DeckFiles, unused.Select(f => MakeRow(folder, f, out _)).ToList());
+        var fromPreview = 0;
+        var rows = Fill(DeckFiles, unused.Select(f =>
+        {
+            var row = MakeRow(folder, f, out var sent);
+            if (sent) fromPreview++;
+            return row;
+        }).ToList());
         NoDecksText.Visibility = Shown(rows.Count == 0);
-        var fromPreview = unused.Count(f => { MakeRow(folder, f, out var p); return p; });
         DeckCountText.Text =
             (rows.Count > 0
                 ? $"{rows.Count} deck{(rows.Count == 1 ? "" : "s")}" + (fromPreview > 0 ? $" · {fromPreview} from the preview room" : "")

@@ -20,7 +20,7 @@ public sealed class DeckInfo
     public static void Write(string folder, DeckInfo info) => JsonFile.Save(PathFor(folder, info.Name), info);
 
     public static DeckInfo? Read(string folder, string name)
-        => File.Exists(PathFor(folder, name)) ? Conversion.ReadJson<DeckInfo>(PathFor(folder, name)) : null;
+        => Conversion.ReadJson<DeckInfo>(PathFor(folder, name));
 
     /// <summary>A used deck keeps its place in the folder under its name with a leading dot.</summary>
     public static bool IsHidden(string name) => name.Length > 1 && name[0] == '.' && !Protocol.IsSystemFolder(name);
