@@ -196,6 +196,24 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public void Fix_permissions_gives_the_user_access_to_the_folder_and_everything_already_in_it()
+    {
+        var folder = TestSetup.NewFolder();
+        File.WriteAllText(Path.Combine(folder, "Talk.pptx"), "x");
+        Directory.CreateDirectory(Path.Combine(folder, "Slides"));
+        var w = NewWindow(setUp: true, folder);
+
+        Click(w.FixPermissionsButton);
+        Assert.True(TestSetup.Until(() => File.Exists(Stub("acl")) && File.ReadAllText(Stub("acl")).Contains(folder + "/Slides|") && !w.BusyOverlay.IsVisible));
+        var acl = File.ReadAllLines(Stub("acl"));
+        var user = Environment.UserName;
+        Assert.Contains(acl, l => l.StartsWith($"{folder}|{user} allow list,"));
+        Assert.Contains(acl, l => l.StartsWith($"{folder}/Slides|{user} allow list,"));
+        Assert.Contains(acl, l => l.StartsWith($"{folder}/Talk.pptx|{user} allow read,"));
+        Assert.Empty(w.OwnedWindows);
+    }
+
+    [AvaloniaFact]
     public void The_event_desktop_image_is_set_as_the_desktop_and_the_previous_one_restored()
     {
         var folder = TestSetup.NewFolder();
