@@ -13,6 +13,7 @@ public class SharedTests
         Directory.CreateDirectory(Path.Combine(folder, "Slides"));
         File.WriteAllText(Path.Combine(folder, "Slides", "1.png"), "ab");
         File.WriteAllText(Path.Combine(folder, "Slides", "2.png"), "cde");
+        File.WriteAllText(Path.Combine(folder, "Slides", ".DS_Store"), "finder");
         File.WriteAllText(Path.Combine(folder, ".Old talk.pdf"), "x");
         Directory.CreateDirectory(Path.Combine(folder, ".sdm"));
         File.WriteAllText(Path.Combine(folder, ".sdm", "used.json"), "{\".Old talk.pdf\":\"2026-01-02T03:04:05Z\"}");
