@@ -611,7 +611,7 @@ public partial class MainWindow : Window
                     DesktopPreview.Source = image;
                 }
             }
-            catch { DesktopPreview.Source = null; }
+            catch { DesktopPreview.Source = null; _desktopShown = null; }
         }
         DesktopNone.Visibility = Shown(path == null);
         var applied = path != null && config.AppliedDesktopImage != null &&

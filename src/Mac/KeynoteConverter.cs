@@ -36,7 +36,12 @@ public sealed class KeynoteConverter : IDisposable
     {
         _config = config;
         _event = onEvent;
-        _timer.Tick += async (_, _) => await TickAsync();
+        // A share error during a tick becomes the last problem shown, and a later tick tries again.
+        _timer.Tick += async (_, _) =>
+        {
+            try { await TickAsync(); }
+            catch (Exception ex) { LastError = ex.Message; }
+        };
     }
 
     public static bool KeynoteInstalled => Directory.Exists(KeynoteApp);
@@ -76,7 +81,12 @@ public sealed class KeynoteConverter : IDisposable
 
         _busy = true;
         try { await ConvertAsync(config.DecksFolder, pending.Id); }
-        finally { _busy = false; Current = null; }
+        finally
+        {
+            _busy = false;
+            Current = null;
+            try { File.Delete(Conversion.WorkingPath(config.DecksFolder, pending.Id)); } catch { }
+        }
     }
 
     private async Task ConvertAsync(string share, string id)
@@ -86,7 +96,8 @@ public sealed class KeynoteConverter : IDisposable
         var output = Conversion.OutputPath(share, id);
         Current = request?.Name ?? id;
         // Written before the export so later ticks skip this request while Keynote runs. It is
-        // removed only after the result is written.
+        // removed once the conversion ends, after the result on success, so a request whose result
+        // couldn't be written is picked up again.
         File.WriteAllText(Conversion.WorkingPath(share, id), DateTime.UtcNow.ToString("o"));
 
         string? error = null;
@@ -110,7 +121,6 @@ public sealed class KeynoteConverter : IDisposable
             AppVersion = KeynoteVersion(),
             FinishedAt = DateTime.UtcNow,
         });
-        try { File.Delete(Conversion.WorkingPath(share, id)); } catch { }
 
         LastError = error;
         if (error == null) Converted++;

@@ -109,7 +109,16 @@ public static class MacDialog
         body.Children.Add(actions);
 
         win.Content = body;
-        await win.ShowDialog(owner!);
+        // With no owner, or one closed to the menu bar, there is nothing to be modal to: the dialog
+        // shows on its own and resolves when it closes.
+        if (owner is { IsVisible: true }) await win.ShowDialog(owner);
+        else
+        {
+            var closed = new TaskCompletionSource();
+            win.Closed += (_, _) => closed.TrySetResult();
+            win.Show();
+            await closed.Task;
+        }
         return result;
     }
 

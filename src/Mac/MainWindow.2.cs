@@ -60,7 +60,7 @@ namespace SlideDeckRoomClient.Mac
             var path = info?.ImagePath(config.DecksFolder);
 
             // The preview is decoded only when the image path changes. Clearing _desktopShown on a
-            // permission problem makes the next refresh decode it again.
+            // permission problem or a failed decode makes the next refresh decode it again.
             if (path != _desktopShown)
             {
                 _desktopShown = path;
@@ -70,7 +70,7 @@ namespace SlideDeckRoomClient.Mac
                     DesktopPreview.Source = path == null ? null :
                         Bitmap.DecodeToWidth(new MemoryStream(File.ReadAllBytes(path)), 480);
                 }
-                catch { DesktopPreview.Source = null; }
+                catch { DesktopPreview.Source = null; _desktopShown = null; }
             }
             DesktopNone.IsVisible = path == null;
 

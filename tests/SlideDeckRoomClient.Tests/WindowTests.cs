@@ -248,9 +248,14 @@ public class WindowTests
         var folder = A.Config.DecksFolder;
         Directory.CreateDirectory(Conversion.FolderIn(folder));
         File.WriteAllText(Conversion.SourcePath(folder, "c1"), "keynote deck");
+        // A result that can't be written (a folder stands in its place) leaves no working marker behind.
+        Directory.CreateDirectory(Conversion.ResultPath(folder, "c1"));
         Conversion.WriteJson(Conversion.RequestPath(folder, "c1"), new ConversionRequest { Name = "Talk.key" });
 
         // The converter looks every 3 seconds on the UI thread's timer, which runs while the test awaits.
+        for (var i = 0; i < 150 && A.Converter.LastError == null; i++) await Task.Delay(100);
+        Assert.NotNull(A.Converter.LastError);
+        Directory.Delete(Conversion.ResultPath(folder, "c1"));
         for (var i = 0; i < 150 && !File.Exists(Conversion.ResultPath(folder, "c1")); i++) await Task.Delay(100);
         var result = Conversion.ReadJson<ConversionResult>(Conversion.ResultPath(folder, "c1"))!;
         Assert.True(result.Ok, result.Error);
@@ -259,6 +264,17 @@ public class WindowTests
         Assert.False(File.Exists(Conversion.WorkingPath(folder, "c1")));
         Assert.Equal(("Converted", "Talk.key → PowerPoint"), (A.Watcher.Recent[0].Kind, A.Watcher.Recent[0].FileName));
         w.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_dialog_with_no_owner_window_shows_on_its_own_and_gives_the_answer()
+    {
+        Window? shown = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => shown = w);
+        var answer = MacDialog.Confirm(null, "Remove this deck?", "", "Remove");
+        Assert.True(TestSetup.Until(() => shown != null), "no dialog");
+        Click(ButtonSaying(shown!, "Remove"));
+        Assert.True(TestSetup.Until(() => answer.IsCompletedSuccessfully && answer.Result));
     }
 
     [AvaloniaFact]
