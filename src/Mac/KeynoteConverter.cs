@@ -96,8 +96,8 @@ public sealed class KeynoteConverter : IDisposable
         var output = Conversion.OutputPath(share, id);
         Current = request?.Name ?? id;
         // Written before the export so later ticks skip this request while Keynote runs. It is
-        // removed once the conversion ends, after the result on success, so a request whose result
-        // couldn't be written is picked up again.
+        // removed once the conversion ends: after the result, or without one when it couldn't be
+        // written, so such a request is picked up again.
         File.WriteAllText(Conversion.WorkingPath(share, id), DateTime.UtcNow.ToString("o"));
 
         string? error = null;
