@@ -43,7 +43,7 @@ public sealed class RoomServices : IDisposable
             // Start returns at once, and the loop runs on the thread pool.
             Task.Run(() => DiscoveryLoop(_cts.Token));
         }
-        catch (Exception ex) { DiscoveryError = $"Couldn't listen for discovery on UDP {47810}: {ex.Message}"; }
+        catch (Exception ex) { DiscoveryError = $"Couldn't listen for discovery on UDP 47810: {ex.Message}"; }
 
         try
         {
@@ -51,7 +51,7 @@ public sealed class RoomServices : IDisposable
             _tcp.Start();
             Task.Run(() => StatusLoop(_cts.Token));
         }
-        catch (Exception ex) { StatusError = $"Couldn't open the status port TCP {47811}: {ex.Message}"; }
+        catch (Exception ex) { StatusError = $"Couldn't open the status port TCP 47811: {ex.Message}"; }
     }
 
     public RoomAnnouncement BuildAnnouncement()

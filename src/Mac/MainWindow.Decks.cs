@@ -140,9 +140,9 @@ public partial class MainWindow : Window
     private void UsedFiles_SelectionChanged(object? s, SelectionChangedEventArgs e) => UpdateDeckButtons();
 
     private void UsedFiles_DoubleTapped(object? s, TappedEventArgs e)
-        => OpenRow((UsedFiles.SelectedItem as DeckFileRow)!);
+        => OpenRow(UsedFiles.SelectedItem as DeckFileRow);
 
-    private void OpenUsed_Click(object? s, RoutedEventArgs e) => OpenRow((UsedFiles.SelectedItem as DeckFileRow)!);
+    private void OpenUsed_Click(object? s, RoutedEventArgs e) => OpenRow(UsedFiles.SelectedItem as DeckFileRow);
 
     /// <summary>
     /// The decks check: compares this machine's decks with what the preview
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
     private void DeckFiles_DoubleTapped(object? s, TappedEventArgs e) => OpenSelected();
     private void OpenDeck_Click(object? s, RoutedEventArgs e) => OpenSelected();
 
-    private void OpenSelected() => OpenRow((DeckFiles.SelectedItem as DeckFileRow)!);
+    private void OpenSelected() => OpenRow(DeckFiles.SelectedItem as DeckFileRow);
 
     /// <summary>
     /// Open a deck with its default app. A deck folder is opened as a folder.

@@ -8,7 +8,7 @@ namespace SlideDeckRoomClient.Mac
 {
     public partial class MainWindow : Window
     {
-        private static partial class ItemTemplates
+        private static class ItemTemplates
         {
             // Card for a received entry: details on the left, origin badge and time on the right
             public static Control BuildDeckItem()

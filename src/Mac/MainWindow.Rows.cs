@@ -29,7 +29,6 @@ public sealed class StatusRow
     public string Detail { get; set; } = "";
     public bool Ok { get; set; } = true;
     public bool Warn { get; set; }
-    public StatusRow() { }
 }
 
 /// <summary>One row of the Local / Remote / Used tables: "Mark" + file name, with an Origin line under the name.</summary>
